@@ -59,9 +59,9 @@ namespace LanroLio
             foreach (string d in OwnedDirs()) if (rel.StartsWith(d + "\\", StringComparison.OrdinalIgnoreCase)) allowed = true;
             if (!allowed) return null;
             string full = Path.GetFullPath(Path.Combine(gameDir, rel));
-            string prefix = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
+            string prefix = Path.GetFullPath(gameDir).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // This second check runs on the normalized full path, so anything Combine or
-            // GetFullPath resolves outside gameDir is still refused. The trailing backslash on the
+            // GetFullPath resolves outside gameDir is still refused. The trailing separator on the
             // prefix stops "Game2" from matching "Game".
             return full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? full : null;
         }

@@ -134,8 +134,9 @@ namespace LanroLio {
         private string LocalPath(string rel) {
             string full = Path.Combine(Dir, rel.Replace('/', '\\'));
             // The trailing separator stops a sibling folder that shares the prefix, such as Game2
-            // next to Game, from passing the containment check.
-            string root = Path.GetFullPath(string.IsNullOrEmpty(Dir) ? "." : Dir).TrimEnd('\\', '/') + "\\";
+            // next to Game, from passing the containment check. It is the platform's own, which
+            // full paths use.
+            string root = Path.GetFullPath(string.IsNullOrEmpty(Dir) ? "." : Dir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             // A manifest path that resolves outside the install folder yields null, and callers
             // treat that as missing or as an error.
             if (!Path.GetFullPath(full).StartsWith(root, StringComparison.OrdinalIgnoreCase)) return null;
