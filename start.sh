@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
-# Starts the launcher against the stand-ins in stubs/: builds it, builds the sample site, brings up
-# nginx (the website) and the realm echo (socat), writes launcher.ini beside the exe, then starts
-# the launcher on $DISPLAY (under xvfb-run where there is none), passing on its own arguments.
+# Starts the launcher against the stand-ins in stubs/: builds it and the Windows stand-ins, builds
+# the sample site, brings up nginx (the website) and the realm echo (socat), writes launcher.ini
+# beside the exe, then starts the launcher on $DISPLAY (under xvfb-run where there is none),
+# passing on its own arguments.
 #   SITE_ARGS="--maintenance" or "--newer-launcher" change the site; GAME_DIR sets the game folder.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -17,6 +18,19 @@ fi
 dotnet build src -v q -nologo
 bin=$top/src/bin/Debug/net48
 mkdir -p "$run/nginx"
+
+# Windows' kernel32 and user32: the stand-in library beside the exe, mapped in the exe's config
+gcc -shared -fPIC -o "$bin/libwinstub.so" stubs/winstub.c -lX11
+cat > "$bin/LanroLio-Launcher.exe.config" <<CONF
+<?xml version="1.0" encoding="utf-8"?>
+<configuration>
+  <startup><supportedRuntime version="v4.0" sku=".NETFramework,Version=v4.8" /></startup>
+  <dllmap dll="kernel32.dll" target="$bin/libwinstub.so" />
+  <dllmap dll="user32.dll" target="$bin/libwinstub.so" />
+</configuration>
+CONF
+# Windows' notepad.exe and cmd.exe
+export PATH=$top/stubs/bin:$PATH
 
 # the game client stand-in, then the site that serves it
 mcs -nologo -out:"$run/LanroLio.exe" stubs/LanroLio.cs
