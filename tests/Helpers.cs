@@ -5,6 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
+// The launcher keeps its settings in static fields, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LanroLio.Tests
 {
     /// <summary>
@@ -39,7 +42,8 @@ namespace LanroLio.Tests
     public sealed class WebServer : IDisposable
     {
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
-        public readonly List<string> Ranges = new List<string>();
+        /// <summary>Each request's path, and its Range header after a space when it had one.</summary>
+        public readonly List<string> Requests = new List<string>();
         public bool IgnoreRanges;
         public readonly string Url;
         readonly HttpListener listener = new HttpListener();
@@ -106,7 +110,7 @@ namespace LanroLio.Tests
                 }
                 long start = 0, end = body.Length - 1;
                 string range = c.Request.Headers["Range"];
-                lock (Ranges) Ranges.Add(range);
+                lock (Requests) Requests.Add(c.Request.Url.AbsolutePath.TrimStart('/') + (range == null ? "" : " " + range));
                 if (range != null && !IgnoreRanges)
                 {
                     string[] r = range.Substring("bytes=".Length).Split('-');
