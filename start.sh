@@ -63,9 +63,16 @@ for p in 3724 8085; do
   fi
 done
 
-game=${GAME_DIR:-$run/game}
-mkdir -p "$game"
-printf 'server=http://127.0.0.1:%s/\ninstalldir=%s\n' "$port" "$game" > "$bin/launcher.ini"
+# launcher.ini's installdir= wins over launcher.json, so it is written only for $GAME_DIR or while
+# launcher.json holds no installDir yet (Mono has no Program Files folder to offer); a folder the
+# player chose with "Game folder…" is kept.
+printf 'server=http://127.0.0.1:%s/\n' "$port" > "$bin/launcher.ini"
+saved=${XDG_DATA_HOME:-$HOME/.local/share}/LanroLio/launcher.json
+if [ -n "${GAME_DIR:-}" ] || ! grep -q '"installDir":"[^"]' "$saved" 2>/dev/null; then
+  game=${GAME_DIR:-$run/game}
+  mkdir -p "$game"
+  printf 'installdir=%s\n' "$game" >> "$bin/launcher.ini"
+fi
 cd "$bin"
 export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then exec mono LanroLio-Launcher.exe "$@"; fi

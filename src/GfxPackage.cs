@@ -172,12 +172,14 @@ namespace LanroLio
 
     static class GraphicsPlus
     {
-        // Several d3d9 wrappers in one folder must not be combined.
-        public static GfxPackage Conflict(GfxPackage pkg, string gameDir)
+        // Several d3d9 wrappers in one folder must not be combined: every installed package that
+        // cannot run beside pkg is returned.
+        public static List<GfxPackage> Conflict(GfxPackage pkg, string gameDir)
         {
+            var found = new List<GfxPackage>();
             foreach (GfxPackage o in All)
-                if (o != pkg && o.IsInstalled(gameDir) && (Array.IndexOf(pkg.Excludes, o.Id) >= 0 || Array.IndexOf(o.Excludes, pkg.Id) >= 0)) return o;
-            return null;
+                if (o != pkg && o.IsInstalled(gameDir) && (Array.IndexOf(pkg.Excludes, o.Id) >= 0 || Array.IndexOf(o.Excludes, pkg.Id) >= 0)) found.Add(o);
+            return found;
         }
 
         // A d3d9 wrapper the player put in the folder themselves (not one of our packages).

@@ -82,8 +82,9 @@ namespace LanroLio {
 		void MinimizeToTray() {
 			EnsureTray();
 			_tray.Visible = true;
-			Hide();
+			// ShowInTaskbar first: on Mono setting it re-creates the window and shows it again.
 			ShowInTaskbar = false;
+			Hide();
 			try {
 				// The hint only appears while the game is running, because that is when closing
 				// the launcher matters.
@@ -350,7 +351,7 @@ namespace LanroLio {
 			};
 			miCtrl = MenuItem("Controls…", (s, e) => AskControls(false));
 			menu.Opening += (s, e) => {
-				miCtrl.Text = "Controls:  " + (PlayControls.IsController ? "Game controller" : "Mouse & keyboard") + "…";
+				miCtrl.Text = "Controls:  " + (PlayControls.IsController ? "Game controller" : "Mouse && keyboard") + "…";
 				miCtrl.Enabled = !ctrlBusy;
 			};
 			menu.Items.AddRange(new ToolStripItem[]{miFolder, miVerify, new ToolStripSeparator(), miGfxFog, miGfxSharp, miGfxRender, miCtrl, miClose, new ToolStripSeparator(), miLog});
@@ -514,19 +515,23 @@ namespace LanroLio {
 					title, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
-			GfxPackage other = GraphicsPlus.Conflict(pkg, dir);
-			if (other != null) {
+			// Each conflicting package is asked about in turn before any is removed, so a No
+			// leaves everything as it was.
+			var others = GraphicsPlus.Conflict(pkg, dir);
+			foreach (GfxPackage other in others) {
 				// Same two-space split as the title above, so both names read the same in the
 				// prompt.
 				string otherTitle = other.Label.Split(new[] { "  (" }, StringSplitOptions.None)[0];
 				if (MessageBox.Show(this, otherTitle + " is installed, and it cannot be used together with " + title + ".\r\n\r\nRemove " + otherTitle + " and install " + title + " instead?",
 					title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-				// If removing the conflicting package fails, the install is abandoned, so two
+			}
+			foreach (GfxPackage other in others) {
+				// If removing a conflicting package fails, the install is abandoned, so two
 				// conflicting packages are never left in place together.
 				try { other.Uninstall(dir, Log.Write); }
 				catch (Exception x) {
 					Log.Write("graphics+ swap: " + x.Message);
-					MessageBox.Show(this, "Could not remove " + otherTitle + ": " + x.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					MessageBox.Show(this, "Could not remove " + other.Label.Split(new[] { "  (" }, StringSplitOptions.None)[0] + ": " + x.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					return;
 				}
 			}
@@ -670,6 +675,7 @@ namespace LanroLio {
 					mode = Mode.Ready; mainBtn.Text = "PLAY"; mainBtn.Enabled = true;
 				} else { mode = Mode.Error; mainBtn.Text = "RETRY"; mainBtn.Enabled = true; }
 				UpdateDirLabel();
+				if (Auto) Close();
 				return;
 			}
 			wordmark.Text = info.Name.ToUpperInvariant();

@@ -66,7 +66,8 @@ for name, owned in packages.items():
     zpath = os.path.join(downloads, name + ".zip")
     with zipfile.ZipFile(zpath, "w") as z:
         for rel in owned:
-            z.writestr(rel, "%s placeholder from %s\n" % (rel, name))
+            # a fixed date on each entry, so building again publishes the same checksum
+            z.writestr(zipfile.ZipInfo(rel, (2026, 12, 1, 0, 0, 0)), "%s placeholder from %s\n" % (rel, name))
     with open(zpath, "rb") as f:
         sha = hashlib.sha256(f.read()).hexdigest()
     write(name + ".json", json.dumps({"sha256": sha, "build": "2026.12.1", "file": name + ".zip"}).encode(), downloads)

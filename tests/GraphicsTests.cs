@@ -72,8 +72,10 @@ namespace LanroLio.Tests
 
             Put("LanroLio-ReShade.txt", "ours");
             Assert.False(GraphicsPlus.ForeignD3D9(Dir));
-            Assert.Same(GraphicsPlus.Sharpen, GraphicsPlus.Conflict(GraphicsPlus.Renderer, Dir));
-            Assert.Null(GraphicsPlus.Conflict(GraphicsPlus.Fog, Dir));
+            Put("CoAVolFog.dll", "ours");
+            // Renderer has to replace both, or Sharpen stays beside it.
+            Assert.Equal(new[] { GraphicsPlus.Fog, GraphicsPlus.Sharpen }, GraphicsPlus.Conflict(GraphicsPlus.Renderer, Dir));
+            Assert.Empty(GraphicsPlus.Conflict(GraphicsPlus.Fog, Dir));
         }
     }
 }
