@@ -257,11 +257,11 @@ namespace LanroLio
             string gameFull = gameDir.TrimEnd('\\').ToLowerInvariant() + "\\";
             string winDir = (Environment.GetFolderPath(Environment.SpecialFolder.Windows) ?? @"C:\Windows").ToLowerInvariant();
             int self = Process.GetCurrentProcess().Id;
-            // The counter rises on every pass, including waiting passes. Because of this, the
-            // module scan below runs only on scans that happen to land on a multiple of three, not
-            // on every third scan. When the counter is 0, only the first pass logs its one-off
-            // errors.
-            int warned = 0;            // loop counter: first-pass messages and every third module scan
+            // The pass counter rises on every pass, including waiting passes; when it is 0, only
+            // the first pass logs its one-off errors. Scans have their own counter, so the module
+            // scan below runs on every third scan, whatever the interval.
+            int warned = 0;            // loop counter: first-pass messages
+            int scans = 0;             // scan counter: every third scan also checks the modules
             var okModules = new HashSet<string>();
             var graceStart = DateTime.UtcNow;
             DateTime lastScan = DateTime.MinValue;
@@ -326,7 +326,7 @@ namespace LanroLio
                         }
                     }
                     // 3. modules loaded into the game
-                    if (found == null && warned % 3 == 0)
+                    if (found == null && scans++ % 3 == 0)
                     {
                         try
                         {

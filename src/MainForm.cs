@@ -108,9 +108,10 @@ namespace LanroLio {
 
 		static Image Res(string name) {
 			try {
-				using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name)) {
-					return s == null || s.Length == 0 ? null : Image.FromStream(s);
-				}
+				// The stream is left open: an image read from a stream needs it for as long as the
+				// image is drawn.
+				var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
+				return s == null || s.Length == 0 ? null : Image.FromStream(s);
 			} catch { return null; }
 		}
 
@@ -175,8 +176,9 @@ namespace LanroLio {
 				if (_tray != null) { try { _tray.Visible = false; _tray.Dispose(); } catch { } _tray = null; }
 				Log.Write("launcher closing (mode " + mode + ")");
 			};
-			// A manual minimize goes to the tray.
-			Resize += (s, e) => { if (WindowState == FormWindowState.Minimized) MinimizeToTray(); };
+			// A manual minimize goes to the tray; while the game runs only when the player left the
+			// tray option on, since PlayNow minimizes the window when it is off.
+			Resize += (s, e) => { if (WindowState == FormWindowState.Minimized && (_game == null || Settings.CloseOnPlay)) MinimizeToTray(); };
 		}
 
 		protected override void OnPaintBackground(PaintEventArgs e) {
@@ -1137,8 +1139,8 @@ namespace LanroLio {
 					// Remaining time is the bytes left divided by the current speed. For example,
 					// 3725 s shows as "1h 02m", 125 s as "2m 05s", and anything up to a minute in
 					// seconds only.
-					eta = secs > 3600 ? string.Format("{0:0}h {1:00}m", Math.Floor(secs / 3600), (secs % 3600) / 60)
-						: (secs > 60 ? string.Format("{0:0}m {1:00}s", Math.Floor(secs / 60), secs % 60) : string.Format("{0:0}s", secs));
+					eta = secs > 3600 ? string.Format("{0:0}h {1:00}m", Math.Floor(secs / 3600), Math.Floor((secs % 3600) / 60))
+						: (secs > 60 ? string.Format("{0:0}m {1:00}s", Math.Floor(secs / 60), Math.Floor(secs % 60)) : string.Format("{0:0}s", secs));
 				}
 				SetStatus(string.Format("Downloading…  {0} / {1}  ({2:0.0}%)", Fmt(p.BytesDone), Fmt(p.BytesTotal), p.BytesDone * 100.0 / total), Theme.Text);
 				detail.Text = string.Format("{0} of {1} files  ·  {2}/s{3}  ·  {4}", p.FilesDone, p.FilesTotal, Fmt((long)p.Speed), eta.Length > 0 ? "  ·  about " + eta + " left" : "", p.Current);

@@ -135,8 +135,10 @@ namespace LanroLio
             }
             try
             {
+                // UTF-8, so a realm or character folder with accented letters reads back as the
+                // same path.
                 if (seenChanged)
-                    File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.ASCII);
+                    File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.UTF8);
             }
             catch {}
 

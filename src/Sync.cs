@@ -259,7 +259,12 @@ namespace LanroLio {
                         req = (HttpWebRequest)WebRequest.Create(Info.FilesBase + Http.UrlPath(f.Path));
                         req.UserAgent = Http.UserAgent; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
                         resp = (HttpWebResponse)req.GetResponse();
-                    } else throw;
+                    } else {
+                        // Any other error reply is closed before the retry, so it does not hold
+                        // on to its connection.
+                        if (r2 != null) r2.Close();
+                        throw;
+                    }
                 }
                 using (resp) {
                     // A 200 reply to a range request carries the whole file, so the part file is
@@ -273,10 +278,19 @@ namespace LanroLio {
                         if (existing > 0) tick((int)Math.Min(int.MaxValue, 0));
                         var buf = new byte[1 << 20];
                         int n;
-                        while ((n = stream.Read(buf, 0, buf.Length)) > 0) {
-                            ct.ThrowIfCancellationRequested();
-                            outFs.Write(buf, 0, n);
-                            tick(n);
+                        long ticked = 0;
+                        try {
+                            while ((n = stream.Read(buf, 0, buf.Length)) > 0) {
+                                ct.ThrowIfCancellationRequested();
+                                outFs.Write(buf, 0, n);
+                                tick(n);
+                                ticked += n;
+                            }
+                        } catch {
+                            // The bytes stay in the part file, and the retry adds them back as
+                            // kept bytes, so those counted during this attempt are subtracted.
+                            if (ticked > 0) tick(-(int)Math.Min(int.MaxValue, ticked));
+                            throw;
                         }
                     }
                 }
@@ -387,6 +401,9 @@ namespace LanroLio {
                         } catch (OperationCanceledException) { throw; }
                         catch (Exception e) {
                             last = e;
+                            // An error reply is closed, so it does not hold on to its connection.
+                            var we = e as WebException;
+                            if (we != null && we.Response != null) we.Response.Close();
                             // Bytes counted during a failed attempt are subtracted again so the
                             // retry does not count them twice.
                             if (got > 0) tick(-(int)Math.Min(int.MaxValue, got));
@@ -599,8 +616,9 @@ namespace LanroLio {
                 } catch { }
             }
             try {
-                // The init file is rewritten only when something new was recorded.
-                if (seenChanged) File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.ASCII);
+                // The init file is rewritten only when something new was recorded, in UTF-8 as
+                // PlayControls writes it.
+                if (seenChanged) File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.UTF8);
             } catch { }
             if (enabledCount > 0) Log.Write("addon lock: re-enabled " + enabledCount + " required addon(s)");
             if (disabledCount > 0) Log.Write("addon default: set " + disabledCount + " optional addon(s) off by default (players can re-enable them)");

@@ -24,10 +24,12 @@ namespace LanroLio.Tests
             Assert.Contains("[\"mode\"] = \"keyboard\"", File.ReadAllText(lua));
         }
 
-        [Fact]
-        public void AnUnforcedApplyKeepsWhatThePlayerChoseInGame()
+        [Theory]
+        [InlineData("Hero")]
+        [InlineData("Héro")]   // read back from .lanrolio-addon-init as the same path
+        public void AnUnforcedApplyKeepsWhatThePlayerChoseInGame(string character)
         {
-            string addons = Put("WTF/Account/ACC/Frostfall/Hero/AddOns.txt", "ConsolePort: disabled\r\n");
+            string addons = Put("WTF/Account/ACC/Frostfall/" + character + "/AddOns.txt", "ConsolePort: disabled\r\n");
             PlayControls.Apply(Dir, true, true, s => { });
             File.WriteAllText(addons, "ConsolePort: disabled\r\n");
 

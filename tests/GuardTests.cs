@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using Xunit;
 
 namespace LanroLio.Tests
@@ -31,6 +33,22 @@ namespace LanroLio.Tests
             Assert.False(g.Enabled);
             Assert.DoesNotContain("wireshark", g.Processes);
             Assert.Contains("wireshark", GuardRules.FromServer(null).Processes);
+        }
+
+        [Fact]
+        public void ABlockedModuleIsFoundOnTheFirstScanWhicheverPassItFallsOn()
+        {
+            // The grace period ends on the third pass, so the first scan is pass 2, and every
+            // third pass after it. Mono gives every module the file name of the process's own
+            // exe, so the rule names that.
+            var rules = From("{\"graceMs\":500,\"intervalMs\":1200,\"modules\":[\"sleep\"]}");
+            using (var game = Process.Start(new ProcessStartInfo("sleep", "8") { UseShellExecute = false }))
+            {
+                string found = Guard.Watch(game, Dir, rules, s => { }, null, IntPtr.Zero);
+
+                Assert.Equal("injected module: sleep", found);
+                Assert.True(game.WaitForExit(2000));
+            }
         }
     }
 }

@@ -59,12 +59,14 @@ namespace LanroLio.Tests
                 Assert.True(File.Exists(Path.Combine(Dir, kept)), kept);
         }
 
-        [Fact]
-        public void RequiredAddonsComeBackOnAndDefaultOffOnesGoOffOnce()
+        [Theory]
+        [InlineData("Hero")]
+        [InlineData("Héro")]   // read back from .lanrolio-addon-init as the same path
+        public void RequiredAddonsComeBackOnAndDefaultOffOnesGoOffOnce(string character)
         {
             Settings.InputMode = PlayControls.Keyboard;
             Directory.CreateDirectory(Path.Combine(Dir, "Interface", "AddOns", "ConsolePort"));
-            string addons = Put("WTF/Account/ACC/Frostfall/Hero/AddOns.txt",
+            string addons = Put("WTF/Account/ACC/Frostfall/" + character + "/AddOns.txt",
                 "LanroLio: disabled\r\nMapster: disabled\r\nShipped: disabled\r\nOther: disabled\r\n" +
                 "UnBot: enabled\r\nDragonUI_Core: disabled\r\n");
             var sync = Game(1, null);
