@@ -138,7 +138,7 @@ namespace LanroLio
                 // UTF-8, so a realm or character folder with accented letters reads back as the
                 // same path.
                 if (seenChanged)
-                    File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.UTF8);
+                    File.WriteAllLines(initFile, new List<string>(seen).ToArray(), new UTF8Encoding(false));
             }
             catch {}
 

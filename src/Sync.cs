@@ -618,7 +618,7 @@ namespace LanroLio {
             try {
                 // The init file is rewritten only when something new was recorded, in UTF-8 as
                 // PlayControls writes it.
-                if (seenChanged) File.WriteAllLines(initFile, new List<string>(seen).ToArray(), Encoding.UTF8);
+                if (seenChanged) File.WriteAllLines(initFile, new List<string>(seen).ToArray(), new UTF8Encoding(false));
             } catch { }
             if (enabledCount > 0) Log.Write("addon lock: re-enabled " + enabledCount + " required addon(s)");
             if (disabledCount > 0) Log.Write("addon default: set " + disabledCount + " optional addon(s) off by default (players can re-enable them)");
