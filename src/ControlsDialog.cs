@@ -73,7 +73,7 @@ namespace LanroLio
             note.Location = new Point(40, 332); note.Size = new Size(560, 40);
             note.TextAlign = ContentAlignment.MiddleCenter;
 
-            Controls_Add(title, sub, note);
+            AddControls(title, sub, note);
 
             // On first run there is no Cancel button and Escape is ignored, so the dialog only
             // closes by choosing a mode.
@@ -109,7 +109,7 @@ namespace LanroLio
             };
         }
 
-        void Controls_Add(params Control[] cs) { this.Controls.AddRange(cs); }
+        void AddControls(params Control[] cs) { this.Controls.AddRange(cs); }
 
         Label L(string text, Font f, Color c)
         {

@@ -260,7 +260,7 @@ namespace LanroLio
             // The pass counter rises on every pass, including waiting passes; when it is 0, only
             // the first pass logs its one-off errors. Scans have their own counter, so the module
             // scan below runs on every third scan, whatever the interval.
-            int warned = 0;            // loop counter: first-pass messages
+            int passes = 0;            // loop counter: first-pass messages
             int scans = 0;             // scan counter: every third scan also checks the modules
             var okModules = new HashSet<string>();
             var graceStart = DateTime.UtcNow;
@@ -272,21 +272,21 @@ namespace LanroLio
                 try { if (game.HasExited) return null; }
                 catch { return null; }
                 try { Brand(game, windowTitle, icon, log); }
-                catch (Exception e) { if (warned == 0) log("brand: " + e.Message); }
+                catch (Exception e) { if (passes == 0) log("brand: " + e.Message); }
                 // When the guard is disabled, the loop keeps branding the window and only stops
                 // when the game exits.
-                if (!on) { warned++; Thread.Sleep(400); continue; }
+                if (!on) { passes++; Thread.Sleep(400); continue; }
                 // warm-up period before scanning starts
                 if ((DateTime.UtcNow - graceStart).TotalMilliseconds < rules.GraceMs)
                 {
                     // Integer division means 8000 ms is shown as 8s, and anything under 1000 ms is
                     // shown as 0s.
                     if (!graceNoted) { log("guard: watching starts in " + (rules.GraceMs / 1000) + "s"); graceNoted = true; }
-                    warned++; Thread.Sleep(400); continue;
+                    passes++; Thread.Sleep(400); continue;
                 }
                 // Branding still runs on passes that skip the scan, so the title is reapplied
                 // every 400 ms.
-                if ((DateTime.UtcNow - lastScan).TotalMilliseconds < rules.IntervalMs) { warned++; Thread.Sleep(400); continue; }
+                if ((DateTime.UtcNow - lastScan).TotalMilliseconds < rules.IntervalMs) { passes++; Thread.Sleep(400); continue; }
                 lastScan = DateTime.UtcNow;
                 string found = null;
                 try
@@ -350,7 +350,7 @@ namespace LanroLio
                                 if (found != null) break;
                             }
                         }
-                        catch (Exception e) { if (warned == 0) log("guard: module scan unavailable (" + e.Message + ")"); }
+                        catch (Exception e) { if (passes == 0) log("guard: module scan unavailable (" + e.Message + ")"); }
                     }
                 }
                 catch (Exception e) { log("guard: " + e.Message); }
@@ -361,7 +361,7 @@ namespace LanroLio
                         try { game.Kill(); } catch (Exception e) { log("guard kill: " + e.Message); }
                     return found;
                 }
-                warned++;
+                passes++;
                 Thread.Sleep(400);
             }
         }

@@ -198,15 +198,15 @@ namespace LanroLio {
 					g.FillRectangle(b, ClientRectangle);
 			}
 			// readability veils: darker towards the bottom, and from the left edge
-			using (var v = new LinearGradientBrush(ClientRectangle,
+			using (var veil = new LinearGradientBrush(ClientRectangle,
 				Color.FromArgb(120, 6, 7, 12),
 				Color.FromArgb(238, 6, 7, 12), 90f))
-				g.FillRectangle(v, ClientRectangle);
-			using (var v2 = new LinearGradientBrush(
+				g.FillRectangle(veil, ClientRectangle);
+			using (var edgeVeil = new LinearGradientBrush(
 				new Rectangle(0, 0, Math.Max(1, Width / 2), Height),
 				Color.FromArgb(150, 6, 7, 12),
 				Color.FromArgb(0, 6, 7, 12), 0f))
-				g.FillRectangle(v2, 0, 0, Width / 2, Height);
+				g.FillRectangle(edgeVeil, 0, 0, Width / 2, Height);
 
 			// top bar band
 			using (var band = new SolidBrush(Color.FromArgb(150, 6, 7, 12)))
@@ -788,8 +788,8 @@ namespace LanroLio {
 			card.Height = yy + 12;
 			// The accent strip is inset by 14 px at the top and bottom, with a minimum height of
 			// 10.
-			var bar2 = new Panel { BackColor = accent, Bounds = new Rectangle(7, 14, 3, Math.Max(10, card.Height - 28)) };
-			card.Controls.Add(bar2);
+			var strip = new Panel { BackColor = accent, Bounds = new Rectangle(7, 14, 3, Math.Max(10, card.Height - 28)) };
+			card.Controls.Add(strip);
 			card.Controls.Add(t);
 			if (d != null) card.Controls.Add(d);
 			if (b != null) card.Controls.Add(b);

@@ -320,19 +320,19 @@ namespace LanroLio
         {
             string path = Path.Combine(Path.GetDirectoryName(WoWpadXExe), "settings.json");
             Dictionary<string, object> d = WoWpadXDefaults();
-            Dictionary<string, object> fresh = null;
+            Dictionary<string, object> onDisk = null;
             // While the stored fix marker differs from WoWpadXSettingsFix, the file is not read
             // and is written whole from defaults; raising the constant forces one more full
             // rewrite.
             bool repairPins = Settings.WoWpadXSettingsFixed != WoWpadXSettingsFix;
             if (!repairPins && File.Exists(path))
             {
-                try { fresh = Json.Obj(Json.Parse(File.ReadAllText(path))); }
-                catch { fresh = null; /* unparseable: regenerate whole */ }
+                try { onDisk = Json.Obj(Json.Parse(File.ReadAllText(path))); }
+                catch { onDisk = null; /* unparseable: regenerate whole */ }
             }
 
             List<string> repaired = new List<string>();
-            if (fresh != null)
+            if (onDisk != null)
             {
                 // The loop walks a copy because it replaces values in d while going through its
                 // keys.
@@ -341,7 +341,7 @@ namespace LanroLio
                     object got;
                     // Keys missing from the file or set to null keep the default and are reported
                     // as repaired.
-                    if (!fresh.TryGetValue(kv.Key, out got) || got == null)
+                    if (!onDisk.TryGetValue(kv.Key, out got) || got == null)
                     {
                         repaired.Add(kv.Key);
                     }
@@ -350,7 +350,7 @@ namespace LanroLio
                         // Keep what the file had, add "lanrolio" if it is
                         // missing, and report the key repaired in that case.
                         List<string> names = new List<string>();
-                        bool hasRw = false;
+                        bool hasLanroLio = false;
                         object[] arr = Json.Arr(got);
                         if (arr != null) foreach (object o in arr)
                         {
@@ -359,10 +359,10 @@ namespace LanroLio
                             {
                                 names.Add(s);
                                 if (s.Equals("lanrolio",
-                                        StringComparison.OrdinalIgnoreCase)) hasRw = true;
+                                        StringComparison.OrdinalIgnoreCase)) hasLanroLio = true;
                             }
                         }
-                        if (!hasRw) { names.Add("lanrolio"); repaired.Add(kv.Key); }
+                        if (!hasLanroLio) { names.Add("lanrolio"); repaired.Add(kv.Key); }
                         d[kv.Key] = names.ToArray();
                     }
                     else if (kv.Value is int)
@@ -414,7 +414,7 @@ namespace LanroLio
                 Settings.Save();
             }
             log("controls: WoWpadX settings.json " +
-                (fresh == null ? "written" : "repaired (" + String.Join(", ", repaired.ToArray()) + ")"));
+                (onDisk == null ? "written" : "repaired (" + String.Join(", ", repaired.ToArray()) + ")"));
         }
 
         /// <summary>

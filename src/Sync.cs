@@ -251,18 +251,18 @@ namespace LanroLio {
                 HttpWebResponse resp;
                 try { resp = (HttpWebResponse)req.GetResponse(); }
                 catch (WebException we) {
-                    var r2 = we.Response as HttpWebResponse;
+                    var errorReply = we.Response as HttpWebResponse;
                     // A 416 reply means the range cannot be served, so the part file is dropped
                     // and the whole file is requested again.
-                    if (r2 != null && r2.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) {
-                        r2.Close(); File.Delete(part); existing = 0;
+                    if (errorReply != null && errorReply.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) {
+                        errorReply.Close(); File.Delete(part); existing = 0;
                         req = (HttpWebRequest)WebRequest.Create(Info.FilesBase + Http.UrlPath(f.Path));
                         req.UserAgent = Http.UserAgent; req.Timeout = 30000; req.ReadWriteTimeout = 60000;
                         resp = (HttpWebResponse)req.GetResponse();
                     } else {
                         // Any other error reply is closed before the retry, so it does not hold
                         // on to its connection.
-                        if (r2 != null) r2.Close();
+                        if (errorReply != null) errorReply.Close();
                         throw;
                     }
                 }
