@@ -251,7 +251,6 @@ namespace LanroLio
         public static string Watch(Process game, string gameDir, GuardRules rules, Action<string> log, string windowTitle, IntPtr icon)
         {
             if (rules == null) rules = GuardRules.Defaults();
-            bool on = rules.Enabled;
             // The trailing backslash stops a sibling folder from counting as the game folder. For
             // example, "c:\game\" is not a prefix of "c:\gamex\a.dll".
             string gameFull = gameDir.TrimEnd('\\').ToLowerInvariant() + "\\";
@@ -275,7 +274,7 @@ namespace LanroLio
                 catch (Exception e) { if (passes == 0) log("brand: " + e.Message); }
                 // When the guard is disabled, the loop keeps branding the window and only stops
                 // when the game exits.
-                if (!on) { passes++; Thread.Sleep(400); continue; }
+                if (!rules.Enabled) { passes++; Thread.Sleep(400); continue; }
                 // warm-up period before scanning starts
                 if ((DateTime.UtcNow - graceStart).TotalMilliseconds < rules.GraceMs)
                 {

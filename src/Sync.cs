@@ -207,9 +207,8 @@ namespace LanroLio {
                 throw ex.InnerExceptions[0];
             }
             SaveState();
-            var took = sw.Elapsed.TotalSeconds;
             // The floor of one millisecond keeps the rate calculation from dividing by zero.
-            double seconds = Math.Max(0.001, took);
+            double seconds = Math.Max(0.001, sw.Elapsed.TotalSeconds);
             Log.Write("download run: " + (P.DownloadedNow / 1048576.0).ToString("0.0") + " MB in " + seconds.ToString("0") + " s (" + (P.DownloadedNow / 1048576.0 / seconds).ToString("0.0") + " MB/s, " + Concurrency + " files x " + ChunkConnections + " connections)");
             // The message lists at most the first eight failures.
             if (errors.Count > 0) throw new Exception(errors.Count + " file(s) could not be downloaded:\r\n" + string.Join("\r\n", errors.GetRange(0, Math.Min(8, errors.Count)).ToArray()));
@@ -275,7 +274,7 @@ namespace LanroLio {
                     using (var outFs = new FileStream(part, existing > 0 ? FileMode.Append : FileMode.Create,
                                                       FileAccess.Write, FileShare.None, 1 << 20))
                     using (var stream = resp.GetResponseStream()) {
-                        if (existing > 0) tick((int)Math.Min(int.MaxValue, 0));
+                        if (existing > 0) tick(0);
                         var buf = new byte[1 << 20];
                         int n;
                         long ticked = 0;
