@@ -408,7 +408,7 @@ namespace LanroLio {
 					if (firstRun && Settings.InputMode.Length == 0) {
 						// closing it counts as "play any way you like"; otherwise the page comes back
 						// every start and it reads as the launcher being stuck
-						Settings.InputMode = "keyboard";
+						Settings.InputMode = PlayControls.Keyboard;
 						Settings.Save();
 					}
 					return;

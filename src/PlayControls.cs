@@ -31,7 +31,7 @@ namespace LanroLio
         };
         public const string WoWpadXVersion = "1.0.0";
         const string WoWpadXUrl = "https://github.com/example-dev/" +
-            "WoWpadX/releases/download/1.0.0/WoWpadX-1.0.0-x64.zip";
+            "WoWpadX/releases/download/" + WoWpadXVersion + "/WoWpadX-" + WoWpadXVersion + "-x64.zip";
         const string WoWpadXSha256 =
             "ebf85db0b3012d1c3f111f9a39ee429f7b70ecf26ab429ea05d1c01aa08fc8c1";
 
